@@ -228,13 +228,13 @@ namespace SurtlingCompanion
                 }
             }
 
-            foreach (Component damaging in fit.GetComponentsInChildren<Component>(true))
+            foreach (Component component in fit.GetComponentsInChildren<Component>(true))
             {
                 // Colliders, rigidbodies and scripts are removed so the copy cannot collide or run
                 // trophy logic while held.
-                if (damaging is Collider || damaging is Rigidbody || damaging is MonoBehaviour)
+                if (component is Collider || component is Rigidbody || component is MonoBehaviour)
                 {
-                    Object.DestroyImmediate(damaging);
+                    Object.DestroyImmediate(component);
                 }
             }
 
