@@ -257,12 +257,12 @@ namespace SurtlingCompanion
                     continue;
                 }
                 Bounds local = meshFilter.sharedMesh.bounds;
-                Matrix4x4 toPlacement = toFit * meshFilter.transform.localToWorldMatrix;
+                Matrix4x4 meshToFit = toFit * meshFilter.transform.localToWorldMatrix;
                 for (int i = 0; i < 8; i++)
                 {
                     Vector3 corner = local.center + Vector3.Scale(local.extents,
                         new Vector3(i & 1, (i >> 1) & 1, (i >> 2) & 1) * 2f - Vector3.one);
-                    Vector3 point = toPlacement.MultiplyPoint3x4(corner);
+                    Vector3 point = meshToFit.MultiplyPoint3x4(corner);
                     if (bounds.HasValue)
                     {
                         Bounds b = bounds.Value;
