@@ -357,9 +357,8 @@ namespace SurtlingCompanion
             GameObject prefab = ZNetScene.instance.GetPrefab(SurtlingCompanionPlugin.CompanionPrefabName);
             if (prefab)
             {
-                Player player = owner as Player;
                 // Non-player owners raise nothing, but the projectile is still destroyed below.
-                if ((object)player != null)
+                if (owner is Player player)
                 {
                     // Unsummons before spawning, so the new companion is not caught by its own
                     // owner's sweep.
